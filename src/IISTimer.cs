@@ -183,12 +183,13 @@ namespace Taldavio.Web.Timer
                         timer.AddCallBack(CallBack);
                     if (ExceptionCallBack != null)
                         timer.AddExceptionCallBack(ExceptionCallBack);
+                    timer.Enable();
+                    System.Web.HttpRuntime.Cache.Add(_Prefix + TimerName,
+                       timer, null, Cache.NoAbsoluteExpiration, Cache.NoSlidingExpiration, CacheItemPriority.NotRemovable, null);
                 }
-                // For a new timer, Enable has already added this key. Cache.Add leaves an existing
-                // entry in place, so only the update path arms a fresh entry here. This needs
-                // HttpContext.Current to be non-null; otherwise the exception is caught and the
-                // method returns false.
-                HttpContext.Current.Cache.Add(timer.SyncKey,
+                // Both paths have already added this key through Enable, and Cache.Add leaves an
+                // existing entry in place, so this arms nothing more.
+                System.Web.HttpRuntime.Cache.Add(timer.SyncKey,
                    new Object(),
                    null,
                    Cache.NoAbsoluteExpiration,
@@ -315,7 +316,7 @@ namespace Taldavio.Web.Timer
                 // Logging failures are swallowed so a bad log path can never stop a timer.
                 try
                 {
-                    File.AppendAllText(_LogFileName, DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss.ms tt") + "\tINFO\t" +
+                    File.AppendAllText(_LogFileName, DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss.fff tt") + "\tINFO\t" +
                        timerid + '\t' + LogEntry + "\r\n");
                 }
                 catch { }
@@ -329,7 +330,7 @@ namespace Taldavio.Web.Timer
                 String timerid = (timer != null) ? timer.UID.ToString("B") : "UNKNOWN";
                 try
                 {
-                    File.AppendAllText(_LogFileName, DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss.ms tt") + "\tWARNING\t" +
+                    File.AppendAllText(_LogFileName, DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss.fff tt") + "\tWARNING\t" +
                        timerid + '\t' + LogEntry + "\n\r");
                 }
                 catch { }
@@ -352,7 +353,7 @@ namespace Taldavio.Web.Timer
                 try
                 {
                     String timerid = (timer != null) ? timer.UID.ToString("B") : "UNKNOWN";
-                    File.AppendAllText(_LogFileName, "*****\t" + DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss.ms tt") + "\tEXCEPTION\t" +
+                    File.AppendAllText(_LogFileName, "*****\t" + DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss.fff tt") + "\tEXCEPTION\t" +
                        timerid + '\t' + ErrorDetails.ToString() + "\n\r");
                 }
                 catch { }
