@@ -193,7 +193,7 @@ namespace Taldavio.Web.Timer
                    new Object(),
                    null,
                    Cache.NoAbsoluteExpiration,
-                   TimeSpan.FromMilliseconds(Interval),
+                   TimeSpan.FromMilliseconds(timer.Interval),
                    CacheItemPriority.NotRemovable,
                    new CacheItemRemovedCallback(timer.OnTimerRemoveCallBack));
                 // On success the out value is a NoException rather than null, so callers can
@@ -470,6 +470,9 @@ namespace Taldavio.Web.Timer
                         LogError(exx, null);
                     }
                 }
+                // The throw may have come after Monitor.Enter, so the lock is released here too.
+                if (Monitor.IsEntered(objSync))
+                    Monitor.Exit(objSync);
             }
         }
         #endregion

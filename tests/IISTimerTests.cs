@@ -187,17 +187,25 @@ namespace Taldavio.Web.Timer.Tests
         [Fact]
         public async Task ZeroIntervalAndFiniteModeEndTheTicks()
         {
-            int interval = 0, infinite = 0;
+            int interval = 0, infinite = 0, tooLong = 0;
             Exception cause;
             IISTimer.SetTimer("interval", 1000, (time, name, timer) => interval++, out cause);
             IISTimer.SetTimer("infinite", 1000, (time, name, timer) => infinite++, out cause);
+            IISTimer.SetTimer("tooLong", 1000, null, (exp, method) => tooLong++, out cause);
             IISTimer.GetTimer("interval").Interval = -500;
             IISTimer.GetTimer("infinite").Infinite = false;
+            // More than the year that the cache allows, so the re-arm throws.
+            IISTimer.GetTimer("tooLong").Interval = 400L * 24 * 3600 * 1000;
             Assert.Equal(0, IISTimer.GetTimer("interval").Interval);
-            Assert.True(await Wait.For(() => interval == 1 && infinite == 1 && !IISTimer.Exists("infinite")));
+            Assert.True(IISTimer.SetTimer("negative", -500, null, out cause));
+            Assert.True(await Wait.For(() => interval == 1 && infinite == 1 && tooLong == 1 && !IISTimer.Exists("infinite")));
+            // The failed re-arm let go of the lock, so another thread gets through.
+            Assert.True(await Task.Factory.StartNew(() => IISTimer.Exists("tooLong"), TaskCreationOptions.LongRunning).WaitAsync(TimeSpan.FromSeconds(10)));
             await Wait.TwoBeats();
             Assert.Equal((1, 1), (interval, infinite));
             IISTimer.RemoveTimer("interval");
+            IISTimer.RemoveTimer("tooLong");
+            IISTimer.RemoveTimer("negative");
         }
     }
 
