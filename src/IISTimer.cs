@@ -215,35 +215,28 @@ namespace Taldavio.Web.Timer
         public static bool SetTimer(String TimerName, Int64 Interval, TimerCallBack CallBack, out Exception FailureCause)
         {
             LogInfo("***\tAddTimer " + TimerName + "...", null);
-            bool bRetVal = false;
             // SetTimer always passes Infinite = true, so it repeats until removed.
-            bRetVal = SetTimerProperties(TimerName, Interval, true, CallBack, null, out FailureCause);
-            return bRetVal;
+            return SetTimerProperties(TimerName, Interval, true, CallBack, null, out FailureCause);
         }
 
         public static bool SetTimer(String TimerName, Int64 Interval, TimerCallBack CallBack, ExcpetionOccured ExceptionCallBack, out Exception FailureCause)
         {
             LogInfo("Add Timer " + TimerName + "...", null);
-            bool bRetVal = false;
-            bRetVal = SetTimerProperties(TimerName, Interval, true, CallBack, ExceptionCallBack, out FailureCause);
-            return bRetVal;
+            return SetTimerProperties(TimerName, Interval, true, CallBack, ExceptionCallBack, out FailureCause);
         }
 
         public static bool SetStopper(String TimerName, Int64 Interval, TimerCallBack CallBack, ExcpetionOccured ExceptionCallBack, out Exception FailureCause)
         {
             LogInfo("Add Stopper " + TimerName + "...", null);
-            bool bRetVal = false;
             // SetStopper passes Infinite = false, so it fires once after Interval and then
             // unregisters itself.
-            bRetVal = SetTimerProperties(TimerName, Interval, false, CallBack, ExceptionCallBack, out FailureCause);
-            return bRetVal;
+            return SetTimerProperties(TimerName, Interval, false, CallBack, ExceptionCallBack, out FailureCause);
         }
 
         public static bool SetStopper(String TimerName, Int64 Interval, TimerCallBack CallBack, out Exception FailureCause)
         {
             LogInfo("Add Stopper " + TimerName + "...", null);
-            bool bRetVal = SetTimerProperties(TimerName, Interval, false, CallBack, null, out FailureCause);
-            return bRetVal;
+            return SetTimerProperties(TimerName, Interval, false, CallBack, null, out FailureCause);
         }
 
         public static IISTimer GetTimer(String TimerName)
